@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -32,7 +31,7 @@ public class LauncherTests {
         return port;
     }
 
-    internal static void Until(Func<bool> done) {
+    static void Until(Func<bool> done) {
         for (int i = 0; i < 400 && !done(); i++) { Application.DoEvents(); Thread.Sleep(25); }
         Assert.True(done());
     }
