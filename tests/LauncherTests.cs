@@ -69,8 +69,10 @@ public class LauncherTests {
 
     [Fact]
     public void StatusLineTellsWhetherTheServerAnswers() {
-        using (MainForm f = Open("server=127.0.0.1:" + Port + "\n"))
+        using (MainForm f = Open("server=127.0.0.1:" + Port + "\n")) {
+            Assert.Equal("https://127.0.0.1:" + Port, Api.Base);
             Until(() => Status(f) == "Máy chủ đang hoạt động.");
+        }
         using (MainForm f = Open("server=127.0.0.1:" + FreePort() + "\n"))
             Until(() => Status(f).StartsWith("Không kết nối được máy chủ"));
     }

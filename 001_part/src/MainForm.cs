@@ -41,7 +41,7 @@ class MainForm : Form {
 
         int y = 100;
         serverAddr = ini.Get("server", DefaultServer);
-        if (ini.Get("server", "") != "") Api.Base = "http://" + serverAddr;
+        if (ini.Get("server", "") != "") Api.Base = "https://" + serverAddr;
         user = AddField("Tên đăng nhập", ref y, ini.Get("username", ""), false);
         pass = AddField("Mật khẩu", ref y, Unprotect(ini.Get("password", "")), true);
 

@@ -1,7 +1,8 @@
 // Stand-in for the community game server (game-server.example), a game's server that is not rebuilt here.
-// It serves the launcher's four /launcher/ routes on http://127.0.0.1:PORT, with accounts kept in memory.
+// It serves the launcher's four /launcher/ routes on https://127.0.0.1:PORT, with accounts kept in memory.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -19,9 +20,21 @@ public static class GameServer {
         Serve(l);
     }
 
+    // Mono's HttpListener serves https://...:PORT with the PORT.cer and PORT.pvk it finds in
+    // ~/.config/.mono/httplistener. A self-signed certificate for 127.0.0.1 is made there once with
+    // openssl, and cert-sync trusts it for this user, so the launcher's certificate check passes.
     public static HttpListener Start(int port) {
+        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+        string pem = Path.Combine(dir, "gameserver.pem"), key = Path.Combine(dir, "gameserver.key");
+        if (!File.Exists(pem)) {
+            Directory.CreateDirectory(dir);
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -keyout " + key + " -out " + pem);
+            Run("cert-sync", "--user " + pem);
+        }
+        Run("openssl", "x509 -in " + pem + " -outform DER -out " + Path.Combine(dir, port + ".cer"));
+        Run("openssl", "rsa -in " + key + " -outform PVK -pvk-none -out " + Path.Combine(dir, port + ".pvk"));
         HttpListener l = new HttpListener();
-        l.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        l.Prefixes.Add("https://127.0.0.1:" + port + "/");
         l.Start();
         return l;
     }
@@ -38,6 +51,10 @@ public static class GameServer {
             c.Response.OutputStream.Write(reply, 0, reply.Length);
             c.Response.Close();
         }
+    }
+
+    static void Run(string tool, string args) {
+        Process.Start(new ProcessStartInfo(tool, args) { UseShellExecute = false }).WaitForExit();
     }
 
     static Dictionary<string, object> Handle(string path, Dictionary<string, object> body) {
