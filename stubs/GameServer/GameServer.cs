@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -21,18 +22,16 @@ public static class GameServer {
     }
 
     // Mono's HttpListener serves https://...:PORT with the PORT.cer and PORT.pvk it finds in
-    // ~/.config/.mono/httplistener. A self-signed certificate for 127.0.0.1 is made there once with
-    // openssl, and cert-sync trusts it for this user, so the launcher's certificate check passes.
+    // ~/.config/.mono/httplistener. They are copied there from gameserver.pem and gameserver.pvk, a
+    // self-signed certificate for 127.0.0.1 and its key made for this stand-in, and cert-sync trusts
+    // the certificate for this user, so the launcher's certificate check passes.
     public static HttpListener Start(int port) {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
-        string pem = Path.Combine(dir, "gameserver.pem"), key = Path.Combine(dir, "gameserver.key");
-        if (!File.Exists(pem)) {
-            Directory.CreateDirectory(dir);
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -keyout " + key + " -out " + pem);
-            Run("cert-sync", "--user " + pem);
-        }
-        Run("openssl", "x509 -in " + pem + " -outform DER -out " + Path.Combine(dir, port + ".cer"));
-        Run("openssl", "rsa -in " + key + " -outform PVK -pvk-none -out " + Path.Combine(dir, port + ".pvk"));
+        string pem = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gameserver.pem");
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, port + ".cer"), new X509Certificate2(pem).RawData);
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gameserver.pvk"), Path.Combine(dir, port + ".pvk"), true);
+        Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + pem) { UseShellExecute = false }).WaitForExit();
         HttpListener l = new HttpListener();
         l.Prefixes.Add("https://127.0.0.1:" + port + "/");
         l.Start();
@@ -51,10 +50,6 @@ public static class GameServer {
             c.Response.OutputStream.Write(reply, 0, reply.Length);
             c.Response.Close();
         }
-    }
-
-    static void Run(string tool, string args) {
-        Process.Start(new ProcessStartInfo(tool, args) { UseShellExecute = false }).WaitForExit();
     }
 
     static Dictionary<string, object> Handle(string path, Dictionary<string, object> body) {
