@@ -9,11 +9,11 @@ using System.Windows.Forms;
 
 class MainForm : Form {
     const string DefaultServer = "game-server.example:8080";
-    static readonly Color Bg = Color.FromArgb(18, 24, 22);
-    static readonly Color Panel2 = Color.FromArgb(28, 36, 33);
-    static readonly Color Accent = Color.FromArgb(46, 160, 98);
-    static readonly Color Fg = Color.FromArgb(230, 236, 233);
-    static readonly Color Muted = Color.FromArgb(150, 162, 156);
+    public static readonly Color Bg = Color.FromArgb(18, 24, 22);
+    public static readonly Color Panel2 = Color.FromArgb(28, 36, 33);
+    public static readonly Color Accent = Color.FromArgb(46, 160, 98);
+    public static readonly Color Fg = Color.FromArgb(230, 236, 233);
+    public static readonly Color Muted = Color.FromArgb(150, 162, 156);
 
     readonly string dir;
     readonly Settings ini;
@@ -212,19 +212,19 @@ class SmallForm : Form {
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Color.FromArgb(18, 24, 22); ForeColor = Color.FromArgb(230, 236, 233);
+        BackColor = MainForm.Bg; ForeColor = MainForm.Fg;
         Font = new Font("Segoe UI", 10f);
         ClientSize = new Size(360, 100);
     }
     protected TextBox Field(string label, bool secret) {
-        Controls.Add(new Label() { Text = label, ForeColor = Color.FromArgb(150, 162, 156), AutoSize = true, Location = new Point(20, y) });
-        TextBox t = new TextBox() { Location = new Point(20, y + 22), Width = 320, BackColor = Color.FromArgb(28, 36, 33), ForeColor = this.ForeColor, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = secret };
+        Controls.Add(new Label() { Text = label, ForeColor = MainForm.Muted, AutoSize = true, Location = new Point(20, y) });
+        TextBox t = new TextBox() { Location = new Point(20, y + 22), Width = 320, BackColor = MainForm.Panel2, ForeColor = this.ForeColor, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = secret };
         Controls.Add(t);
         y += 60;
         return t;
     }
     protected Button Finish(string text) {
-        Button b = new Button() { Text = text, Location = new Point(20, y), Size = new Size(320, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(46, 160, 98), ForeColor = Color.White };
+        Button b = new Button() { Text = text, Location = new Point(20, y), Size = new Size(320, 40), FlatStyle = FlatStyle.Flat, BackColor = MainForm.Accent, ForeColor = Color.White };
         b.FlatAppearance.BorderSize = 0;
         Controls.Add(b);
         AcceptButton = b;
