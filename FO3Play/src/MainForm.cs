@@ -10,7 +10,7 @@ using System.Windows.Forms;
 class MainForm : Form {
     const string DefaultServer = "game-server.example:8080";
     public static readonly Color Bg = Color.FromArgb(18, 24, 22);
-    public static readonly Color Panel2 = Color.FromArgb(28, 36, 33);
+    public static readonly Color FieldBg = Color.FromArgb(28, 36, 33);
     public static readonly Color Accent = Color.FromArgb(46, 160, 98);
     public static readonly Color Fg = Color.FromArgb(230, 236, 233);
     public static readonly Color Muted = Color.FromArgb(150, 162, 156);
@@ -50,7 +50,7 @@ class MainForm : Form {
 
         Label langLabel = new Label() { Text = "Ngôn ngữ game", ForeColor = Muted, AutoSize = true, Location = new Point(220, y + 2) };
         Controls.Add(langLabel);
-        lang = new ComboBox() { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(320, y - 2), Width = 70, BackColor = Panel2, ForeColor = Fg, FlatStyle = FlatStyle.Flat };
+        lang = new ComboBox() { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(320, y - 2), Width = 70, BackColor = FieldBg, ForeColor = Fg, FlatStyle = FlatStyle.Flat };
         lang.Items.AddRange(new object[] { "vi", "en", "th" });
         lang.SelectedItem = ini.Get("lang", "vi");
         if (lang.SelectedIndex < 0) lang.SelectedIndex = 0;
@@ -106,7 +106,7 @@ class MainForm : Form {
 
     TextBox AddField(string label, ref int y, string value, bool secret) {
         Controls.Add(new Label() { Text = label, ForeColor = Muted, AutoSize = true, Location = new Point(30, y) });
-        TextBox t = new TextBox() { Text = value, Location = new Point(30, y + 22), Width = 360, BackColor = Panel2, ForeColor = Fg, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = secret };
+        TextBox t = new TextBox() { Text = value, Location = new Point(30, y + 22), Width = 360, BackColor = FieldBg, ForeColor = Fg, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = secret };
         Controls.Add(t);
         y += 62;
         return t;
@@ -218,7 +218,7 @@ class SmallForm : Form {
     }
     protected TextBox Field(string label, bool secret) {
         Controls.Add(new Label() { Text = label, ForeColor = MainForm.Muted, AutoSize = true, Location = new Point(20, y) });
-        TextBox t = new TextBox() { Location = new Point(20, y + 22), Width = 320, BackColor = MainForm.Panel2, ForeColor = this.ForeColor, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = secret };
+        TextBox t = new TextBox() { Location = new Point(20, y + 22), Width = 320, BackColor = MainForm.FieldBg, ForeColor = this.ForeColor, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = secret };
         Controls.Add(t);
         y += 60;
         return t;

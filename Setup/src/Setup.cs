@@ -19,7 +19,7 @@ static class SetupProgram
 class SetupForm : Form
 {
     static readonly Color Bg = Color.FromArgb(10, 22, 17);
-    static readonly Color Panel2 = Color.FromArgb(19, 40, 31);
+    static readonly Color FieldBg = Color.FromArgb(19, 40, 31);
     static readonly Color Accent = Color.FromArgb(61, 220, 132);
     static readonly Color Fg = Color.FromArgb(234, 243, 238);
     static readonly Color Muted = Color.FromArgb(147, 168, 157);
@@ -64,7 +64,7 @@ class SetupForm : Form
         {
             Location = new Point(30, 124),
             Width = 330,
-            BackColor = Panel2,
+            BackColor = FieldBg,
             ForeColor = Fg,
             BorderStyle = BorderStyle.FixedSingle,
             Text = DetectGame()
