@@ -176,12 +176,12 @@ class MainForm : Form {
     // hễ chọn ngôn ngữ khác thì sao chép bản dịch tương ứng đè lên LANGUAGESTRING_THA.json.
     void ApplyLanguage(string code) {
         try {
-            string dir2 = Path.Combine(dir, "data\\ui\\external");
-            string live = Path.Combine(dir2, "LANGUAGESTRING_THA.json");
-            string orig = Path.Combine(dir2, "LANGUAGESTRING_THA.orig.json");
+            string locale = Path.Combine(dir, "data\\ui\\external");
+            string live = Path.Combine(locale, "LANGUAGESTRING_THA.json");
+            string orig = Path.Combine(locale, "LANGUAGESTRING_THA.orig.json");
             if (!File.Exists(live)) return;
             if (!File.Exists(orig)) File.Copy(live, orig);
-            string src = (code == "th") ? orig : Path.Combine(dir2, "LANGUAGESTRING_THA." + code + ".json");
+            string src = (code == "th") ? orig : Path.Combine(locale, "LANGUAGESTRING_THA." + code + ".json");
             if (File.Exists(src)) File.Copy(src, live, true);
         } catch { /* thiếu file ngôn ngữ thì vẫn chơi được */ }
     }
