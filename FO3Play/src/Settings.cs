@@ -10,9 +10,7 @@ class Settings {
     public Settings(string path) {
         Path = path;
         if (File.Exists(path)) {
-            string[] lines = File.ReadAllLines(path, Encoding.UTF8);
-            for (int i = 0; i < lines.Length; i++) {
-                string line = lines[i];
+            foreach (string line in File.ReadAllLines(path, Encoding.UTF8)) {
                 int p = line.IndexOf('=');
                 if (p > 0) Values[line.Substring(0, p).Trim()] = line.Substring(p + 1).Trim();
             }
